@@ -130,7 +130,7 @@ namespace Plugin.ScriptEngine
             foreach (VersionMapping versionMapping in ScriptEngine.VersionMappings)
             {
                 // only control version mapping where there is a real database version or if there is an owerride in the server versions file
-                if (versionMapping.DifferenceDirection == VersionDifferenceDirection.None
+                if (versionMapping.DifferenceDirection == VersionDifferenceDirection.Equal
                     && !ScriptEngine.HasReleaseVersion(versionMapping.DbVersion.Major, versionMapping.DbVersion.Minor))
                     continue;
 

@@ -215,7 +215,7 @@ namespace Plugin.ScriptEngine
                     try
                     {
                         // Laddar med ANSI / cp1252.
-                        m_Text = File.ReadAllText(m_File.FullName, Encoding.GetEncoding(1252));
+                        m_Text = System.IO.File.ReadAllText(m_File.FullName, Encoding.GetEncoding(1252));
                     }
                     catch (Exception e)
                     {

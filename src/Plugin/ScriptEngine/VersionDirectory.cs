@@ -124,7 +124,7 @@ namespace Plugin.ScriptEngine
                     // it and a new one is started after it.
                     if (scriptFile.Name == "Indexombyggnad")
                     {
-                        this.ParentScriptBase.ParentScriptEngine.CommitTransaction(transaction);
+                        this.ParentScriptBase.ParentScriptEngine.FinishTransaction(transaction);
                         scriptFile.Execute(ParentScriptBase.ParentScriptEngine, sqlExecuter);
                         transaction = connection.BeginTransaction();
                     }
@@ -145,12 +145,12 @@ namespace Plugin.ScriptEngine
 
                     if (ParentScriptBase.ParentScriptEngine.Settings.CommitPerItem)
                     {
-                        this.ParentScriptBase.ParentScriptEngine.CommitTransaction(transaction);
+                        this.ParentScriptBase.ParentScriptEngine.FinishTransaction(transaction);
                         transaction = connection.BeginTransaction();
                     }
 
                     //Update the main transaction because we might have saved the transaction above
-                    transaction = this.ParentScriptBase.ParentScriptEngine.ReInitTransaction(connection, transaction, scriptFile.Version);
+                    transaction = this.ParentScriptBase.ParentScriptEngine.SynchronizeToSyncPoint(connection, transaction, scriptFile.Version);
  
                     float percentDoneInDir = currentItem / totalItems;
                     OnProgressUpdate(percentDoneInDir);
