@@ -730,6 +730,8 @@ namespace Plugin.ScriptEngine
 				foreach (FileInfo f in files)
 				{
 					IUpdateItem item = UpdateItemFactory.CreateItem(f, currentVersionMap.VersionDir);
+					item.ParentDirectory = currentVersionMap.VersionDir;
+					item.Initialize();
 
 					TransactedSqlExecuter ts = new TransactedSqlExecuter(connection, transaction);
 
@@ -1058,9 +1060,8 @@ namespace Plugin.ScriptEngine
 			mSQLMajorVersion = Int32.MinValue;
 			mCheckOtherConnection = null;
 
-			// Assumes mSyncmanager is already set; Execute triggers it earlier through NeedsSync
-			// or ValidateOtherConnections only in some paths.
-			mSyncmanager.SetCurrentDatabase(new SqlConnectionStringBuilder(Settings.GetConnectionStringInfiniteTimout()));
+			// The property creates the sync manager on a fresh Main.
+			Syncmanager.SetCurrentDatabase(new SqlConnectionStringBuilder(Settings.GetConnectionStringInfiniteTimout()));
 			Status = TaskStatus.NonInteractive;
 		}
  

@@ -2,6 +2,7 @@ namespace Plugin.ScriptEngine
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Collections.Generic;
 	using System.Windows.Forms;
 	using ScriptEngineInterface;
@@ -84,9 +85,7 @@ namespace Plugin.ScriptEngine
                 RegistryKey programfiles = Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false);
                 if (programfiles != null)
                 {
-                    // GetValue returns null when "Install" is missing, so ToString throws and the
-                    // catch returns the exe folder.
-                    result = programfiles.GetValue("Install").ToString();
+                    result = Convert.ToString(programfiles.GetValue("Install"));
                     result = result == null ? string.Empty : result;
                     result = Path.Combine(result, "Script_MSSQL");
                     if (ValidateScriptBase(result))
@@ -96,9 +95,7 @@ namespace Plugin.ScriptEngine
                 }
 
                 //2.Kolla i env
-                result = Environment.GetEnvironmentVariable("AGDAROOT");
-                // A missing AGDAROOT gives null, and Path.Combine then throws, so the
-                // working-directory lookup is never tried.
+                result = Environment.GetEnvironmentVariable("AGDAROOT") ?? string.Empty;
                 result = Path.Combine(result, "CydemexPS\\Program");
                 result = Path.Combine(result, "Script_MSSQL");
                 if (ValidateScriptBase(result))
@@ -239,8 +236,7 @@ namespace Plugin.ScriptEngine
 
 			foreach (VersionDirectory current in this.VersionDirectories)
 			{
-                // This cast throws if a directory holds an UpdateDll rather than an UpdateScript.
-                foreach (UpdateScript uc in current.UpdateItems)
+                foreach (UpdateScript uc in current.UpdateItems.OfType<UpdateScript>())
                 {
                     i += uc.Statements.Count;
                 }
@@ -283,10 +279,8 @@ namespace Plugin.ScriptEngine
 		{
 			get
 			{
-				// This is computed only when there are at least two directories, so a base with a
-				// single directory returns null. The result is cached until the directories are
-				// initialized again.
-				if (this.m_fromVersion == null && VersionDirectories.Count > 1)
+				// The result is cached until the directories are initialized again.
+				if (this.m_fromVersion == null && VersionDirectories.Count > 0)
 				{
 					Version lowest = this.VersionDirectories[0].FromVersion;
 					foreach (VersionDirectory current in this.VersionDirectories)
@@ -306,8 +300,7 @@ namespace Plugin.ScriptEngine
 		{
 			get
 			{
-				// The same rule applies here: fewer than two directories returns null.
-				if (this.m_toVersion == null && VersionDirectories.Count > 1)
+				if (this.m_toVersion == null && VersionDirectories.Count > 0)
 				{
 					Version highest = this.VersionDirectories[0].ToVersion;
 					foreach (VersionDirectory current in this.VersionDirectories)

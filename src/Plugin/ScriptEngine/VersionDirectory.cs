@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using ScriptEngineInterface;
 using Plugin.ScriptEngine.Interfaces;
@@ -342,7 +343,7 @@ namespace Plugin.ScriptEngine
             if (m_FilterItems == null)
                 m_FilterItems = new
                     List<string>(ParentScriptBase.ParentScriptEngine.Settings.RunFilter.Split(
-                    new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                    new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Trim()));
 
             string path = this.Dir.Name + '\\' + item.File.Name;
             // Exact, case-sensitive match of "folder\file" against the filter entries, unlike the
