@@ -22,7 +22,7 @@ namespace Plugin.ScriptEngine.Tests
         {
             get
             {
-                string dir = Path.GetDirectoryName(typeof(Paths).Assembly.Location);
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
                 while (!File.Exists(Path.Combine(dir, "Backend.slnx"))) dir = Path.GetDirectoryName(dir);
                 return dir;
             }
