@@ -184,7 +184,8 @@ namespace Plugin.ScriptEngine
 			// finish below 1.
 			float count = this.BaseDir.GetDirectories().Length;
 			float	counter = 0;
-			foreach (DirectoryInfo current in BaseDir.GetDirectories())
+			// Sorted by name, so the folders keep the same order on every file system.
+			foreach (DirectoryInfo current in BaseDir.GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
 			{
 				if (VersionDirectory.IsValidVersionDirName(current.Name, VersionDirectoryType.Normal))
 				{
