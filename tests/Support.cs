@@ -146,9 +146,12 @@ namespace Plugin.ScriptEngine.Tests
             return this;
         }
 
-        public void WriteVersionFile(string checksum, string versions = "<Version Version=\"2009.1.3.0\" Pre=\"2\" Post=\"1\" /><Version Version=\"2009.2.2.0\" Pre=\"2\" Post=\"1\" />")
+        private string versions = "<Version Version=\"2009.1.3.0\" Pre=\"2\" Post=\"1\" /><Version Version=\"2009.2.2.0\" Pre=\"2\" Post=\"1\" />";
+
+        public void WriteVersionFile(string checksum, string versions = null)
         {
-            File.WriteAllText(VersionFile, "<Versions CheckSum=\"" + checksum + "\">" + versions + "</Versions>");
+            if (versions != null) this.versions = versions;
+            File.WriteAllText(VersionFile, "<Versions CheckSum=\"" + checksum + "\">" + this.versions + "</Versions>");
         }
 
         /// <summary>A Main for this script base, as a host sets it up; with a server, for the given database.</summary>
