@@ -3,7 +3,9 @@
 // server catalog (databases, backups, devices, logins and their permissions) in server.catalog
 // there, and answers from that state.
 // Usage: SqlServer --port N --data DIR --login NAME:PASSWORD [--login ...] [--version X.Y.Z.W]
-// The login sa is the sysadmin.
+//        [--create DATABASE:SCRIPT ...]
+// The login sa is the sysadmin. --create makes a database that is missing and runs the T-SQL
+// script (batches separated by GO) in it.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -73,6 +75,7 @@ public class Server
     {
         var server = new Server();
         int port = 1433;
+        var creates = new List<string[]>();
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             switch (args[i])
@@ -80,6 +83,7 @@ public class Server
                 case "--port": port = int.Parse(args[i + 1]); break;
                 case "--data": server.DataDir = Path.GetFullPath(args[i + 1]); break;
                 case "--version": server.ProductVersion = args[i + 1]; break;
+                case "--create": creates.Add(args[i + 1].Split(':', 2)); break;
                 case "--login":
                     string[] parts = args[i + 1].Split(':', 2);
                     server.Logins[parts[0]] = parts[1];
@@ -88,10 +92,21 @@ public class Server
         }
         if (server.DataDir == null || server.Logins.Count == 0)
         {
-            Console.Error.WriteLine("Usage: SqlServer --port N --data DIR --login NAME:PASSWORD [--login ...] [--version X.Y.Z.W]");
+            Console.Error.WriteLine("Usage: SqlServer --port N --data DIR --login NAME:PASSWORD [--login ...] [--version X.Y.Z.W] [--create DATABASE:SCRIPT]");
             Environment.Exit(2);
         }
         server.Initialize();
+        foreach (string[] create in creates)
+        {
+            using (var catalog = Open(server.CatalogPath))
+                if (Scalar(catalog, "SELECT name FROM databases WHERE name = @n", ("@n", create[0])) != null) continue;
+            string error = Session.CreateDatabase(server, create[0], File.ReadAllText(create[1]));
+            if (error != null)
+            {
+                Console.Error.WriteLine("Could not create " + create[0] + ": " + error);
+                Environment.Exit(1);
+            }
+        }
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + port + ", data in " + server.DataDir);

@@ -30,7 +30,7 @@ public class Session
     {
         Server = server;
         this.client = client;
-        tds = new TdsStream(client.GetStream());
+        tds = client == null ? null : new TdsStream(client.GetStream());
         rewriter = new Rewriter(this);
     }
 
@@ -315,6 +315,7 @@ public class Session
         catch (Exception e) when (e is SqlError or SqliteException or FormatException or InvalidCastException or OverflowException or NotSupportedException)
         {
             var error = e as SqlError ?? Translate(e);
+            firstError ??= error.Message;
             reply.Message(error.Number, 16, error.Message, Server.Name);
             reply.Done(doneToken, TokenWriter.DoneError | TokenWriter.DoneMore, 0);
             if (xactAbort && tranCount > 0) RollbackTransaction();
@@ -334,6 +335,29 @@ public class Session
         if (m.Contains("syntax error")) return new SqlError(102, "Incorrect syntax. " + m);
         return new SqlError(50000, m);
     }
+
+    /// <summary>
+    /// Creates a database as sa, without a client, and runs a script of GO-separated batches in it;
+    /// gives the first error, or null.
+    /// </summary>
+    public static string CreateDatabase(Server server, string name, string script)
+    {
+        var s = new Session(server, null) { Login = "sa", Database = "master", reply = new TokenWriter(), doneToken = 0xFD };
+        try
+        {
+            s.db = s.OpenDatabase("master");
+            s.Guarded(() => s.CreateDatabase(name));
+            s.db.Dispose();
+            s.db = s.OpenDatabase(name);
+            s.Database = name;
+            foreach (string batch in System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline))
+                if (s.firstError == null) s.RunBatch(batch, null);
+            return s.firstError;
+        }
+        finally { s.db?.Dispose(); }
+    }
+
+    private string firstError;
 
     private void RunBatch(string sql, List<(string name, object value)> parameters)
     {

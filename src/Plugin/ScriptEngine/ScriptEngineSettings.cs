@@ -547,8 +547,8 @@ namespace Plugin.ScriptEngine
 
             if (valid)
             {
-                // The script base is a folder. FixPath appends a backslash so its last segment is
-                // kept instead of being treated as a file name.
+                // The script base is a folder. FixPath appends a directory separator so its last
+                // segment is kept instead of being treated as a file name.
                 filePath = FixPath(ScriptBasePath);
                 if (!Directory.Exists(filePath))
                 {
@@ -582,8 +582,8 @@ namespace Plugin.ScriptEngine
         /// </summary>
         private static string FixPath(string filePath)
         {
-            if (Path.GetExtension(filePath) == string.Empty && !filePath.EndsWith(@"\"))
-                filePath += @"\";
+            if (Path.GetExtension(filePath) == string.Empty && !filePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                filePath += Path.DirectorySeparatorChar;
 
             string dir = Path.GetDirectoryName(filePath);
             if (string.IsNullOrEmpty(dir))

@@ -1,0 +1,6 @@
+INSERT INTO EX_KUND (KUND_NR, NAMN) VALUES (1, 'Anna Andersson')
+GO
+INSERT INTO EX_LOGG (TXT, TID) VALUES ('2009.1.2', getdate())
+GO
+PRINT 'Kund 1 tillagd'
+GO

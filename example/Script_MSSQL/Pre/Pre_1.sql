@@ -1,0 +1,6 @@
+-- Forbehandling: loggtabell for exemplet
+IF NOT EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'EX_LOGG')
+BEGIN
+    CREATE TABLE EX_LOGG (TXT nvarchar(100) NULL, TID datetime NULL)
+END
+GO
