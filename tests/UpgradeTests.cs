@@ -62,6 +62,7 @@ namespace Plugin.ScriptEngine.Tests
 
             Assert.Equal(AllItems, Log());
             Assert.Equal(new[] { "2009.1.3.0", "2009.2.2.0" }, Versions());
+            Assert.Equal(VersionItem.ReadVersionFileCheckSum(dir.VersionFile), server.Scalar(db, "SELECT CHECKSUM FROM BA_DB_VERSION WHERE LOP_NR_VERSION = 2009.2"));
             Assert.Contains(prints, p => p.StartsWith("Hej fran 2009.1.2"));
             Assert.Contains("Uppdatering av databasen avslutad korrekt.", File.ReadAllText(main.Settings.ReportPath));
             Assert.True(File.Exists(dir.Root + "/backup_Data.bak"));
@@ -81,6 +82,8 @@ namespace Plugin.ScriptEngine.Tests
         [Fact]
         public void FailingStatementRollsBackAndIsReported()
         {
+            // After the --OK statement the session runs with XACT_ABORT ON, so the server ends the transaction itself.
+            dir.Write("2009.2/Ver_1.sql", "DROP TABLE SAKNAS --OK\r\nGO\r\n" + ScriptBaseDir.Log("2009.2.1"));
             dir.Write("2009.2/Ver_2.sql", "INSERT INTO SAKNAS VALUES (1)\r\n");
             Main main = Engine(m => m.Settings.AutoGenReport = true);
 

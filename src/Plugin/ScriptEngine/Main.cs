@@ -1147,6 +1147,9 @@ namespace Plugin.ScriptEngine
 					// exekverar skripten
 					ExecuteUpdateItems(conn2, ref tran);
 
+					// sparar skriptbasens checksumma vid den senaste versionen
+					UpdateVersionInformation(conn2, tran);
+
 					//kör efterbehandling
 					PrepareAndExecutePost(conn2, ref tran);
 
