@@ -170,9 +170,18 @@ namespace Plugin.ScriptEngine.Tests
                 main.Settings.Database = database;
                 main.Settings.Username = "alwar";
                 main.Settings.Password = "alwar";
-                main.Settings.BackupFile = System.IO.Path.Combine(Root, "backup");
             }
             Assert.True(main.ScriptBase.InitScriptBase(main.Settings.ScriptBasePath));
+            return main;
+        }
+
+        /// <summary>A Main for the database with the version file sealed, compared and ready to run.</summary>
+        public Main Ready(StandInServer server, string database, Action<Main> settings)
+        {
+            Main main = Engine(server, database);
+            Seal(main);
+            settings?.Invoke(main);
+            main.CompareVersions();
             return main;
         }
 

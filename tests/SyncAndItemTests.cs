@@ -27,14 +27,7 @@ namespace Plugin.ScriptEngine.Tests
             db = server.NewDatabase();
         }
 
-        private Main Engine(Action<Main> settings = null)
-        {
-            Main main = dir.Engine(server, db);
-            dir.Seal(main);
-            settings?.Invoke(main);
-            main.CompareVersions();
-            return main;
-        }
+        private Main Engine(Action<Main> settings = null) => dir.Ready(server, db, settings);
 
         private long ViewServerStateGrants() => Convert.ToInt64(server.Scalar("master",
             "SELECT COUNT(*) FROM sys.server_permissions p JOIN sys.server_principals s ON p.grantee_principal_id = s.principal_id WHERE s.name = 'alwar'"));

@@ -31,17 +31,9 @@ namespace Plugin.ScriptEngine.Tests
             server.Column(db, "SELECT LOP_NR_VERSION FROM BA_DB_VERSION ORDER BY LOP_NR_VERSION").Zip(
                 server.Column(db, "SELECT LOP_NR_VER FROM BA_DB_VERSION ORDER BY LOP_NR_VERSION"), (a, b) => a + "." + b).ToList();
 
-        /// <summary>A Main for the database with the version file sealed, compared and ready to run.</summary>
-        private Main Engine(Action<Main> settings = null)
-        {
-            Main main = dir.Engine(server, db);
-            dir.Seal(main);
-            settings?.Invoke(main);
-            main.CompareVersions();
-            return main;
-        }
+        private Main Engine(Action<Main> settings = null) => dir.Ready(server, db, settings);
 
-        private static List<string> Messages(Main main, Action<Main, Plugin.ScriptEngine.Utilities.ReportItemType> _ = null)
+        private static List<string> Messages(Main main)
         {
             var messages = new List<string>();
             main.Info += (s, e) => messages.Add(e.Message);
