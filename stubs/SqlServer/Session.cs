@@ -202,7 +202,6 @@ public class Session
         "@@SPID" => Spid.ToString(),
         "@@ROWCOUNT" => rowCount.ToString(),
         "@@VERSION" => TSql.Quote(Server.VersionText),
-        "@@SERVERNAME" => TSql.Quote(Server.Name),
         _ => throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".")
     };
 
@@ -640,7 +639,7 @@ public class Session
     {
         if (!IsSysAdmin) throw new SqlError(6102, "User does not have permission to use the KILL statement.");
         if (spid == Spid) throw new SqlError(6104, "Cannot use KILL to kill your own process.");
-        if (!Server.Sessions.TryGetValue(spid, out Session other)) throw new SqlError(6106, "Process ID " + spid + " is not an active process ID.");
+        if (!Server.Sessions.TryRemove(spid, out Session other)) throw new SqlError(6106, "Process ID " + spid + " is not an active process ID.");
         other.Kill();
         Done(0);
     }

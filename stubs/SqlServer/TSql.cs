@@ -192,7 +192,7 @@ public class Rewriter
             else if (k.Kind == TokenKind.Quoted) text = "\"" + k.Text + "\"";
             else if (k.Kind == TokenKind.String) text = TSql.Quote(k.Text);
             else if (k.Kind == TokenKind.Variable && k.Text.StartsWith("@@")) text = session.GlobalVariable(k.Text);
-            else if (k.Is("SYSTEM_USER") || k.Is("SUSER_SNAME")) { text = TSql.Quote(session.Login); if (next != null && next.Is("(")) i += 2; }
+            else if (k.Is("SYSTEM_USER")) text = TSql.Quote(session.Login);
             else if (k.Is("GETDATE") && next != null && next.Is("(")) { text = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"; i += 2; }
             else if (k.Is("DB_NAME") && next != null && next.Is("(") && i + 2 < t.Count && t[i + 2].Is(")")) { text = TSql.Quote(session.Database); i += 2; }
             else if (k.Is("SERVERPROPERTY") && i + 3 < t.Count && t[i + 2].Kind == TokenKind.String)
@@ -207,7 +207,6 @@ public class Rewriter
                 i += 3;
             }
             else if (k.Is("ISNULL") && next != null && next.Is("(")) text = "ifnull";
-            else if (k.Is("LEN") && next != null && next.Is("(")) text = "length";
             else if (k.Is("+") && ((i > 0 && t[i - 1].Kind == TokenKind.String) || next?.Kind == TokenKind.String)) text = "||";
             else if (k.Is("CLUSTERED") || k.Is("NONCLUSTERED")) continue;
             else text = k.Text;
