@@ -836,7 +836,7 @@ namespace Plugin.ScriptEngine
 		public void CalculateVersionDirHashes(VersionDirectory vdir, StringBuilder hashes, MD5 md5, Version fromVersion, Version toVersion, ref int num, List<string> fileExceptionList)
 		{
 			// Sorted by name, so the checksum is the same on every file system.
-			foreach (FileInfo f in vdir.Dir.GetFiles().OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
+			foreach (FileInfo f in vdir.Dir.GetFiles().OrderBy(file => file.Name, StringComparer.OrdinalIgnoreCase))
 			{
 				// Assemblies are hashed by their version resource, not their bytes, so a rebuild
 				// with the same version data keeps the checksum.
