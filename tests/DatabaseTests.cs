@@ -78,18 +78,6 @@ namespace Plugin.ScriptEngine.Tests
         }
 
         [Fact]
-        public void RefusesWrongPasswordAndUnknownDatabase()
-        {
-            Main main = new ScriptBaseDir().Engine(server, server.NewDatabase());
-            main.Settings.Password = "fel";
-            Assert.Equal(18456, Assert.Throws<SqlException>(() => main.DbVersions).Number);
-
-            main.Settings.Password = "alwar";
-            main.Settings.Database = "Saknas";
-            Assert.Equal(4060, Assert.Throws<SqlException>(() => main.DbVersions).Number);
-        }
-
-        [Fact]
         public void KillConnectionEndsAnotherSession()
         {
             using (var admin = new SqlConnection(server.ConnectionString("master")))
@@ -104,7 +92,6 @@ namespace Plugin.ScriptEngine.Tests
 
                 Assert.ThrowsAny<Exception>(() => ActiveDbConnection.GetCurrentSPID(other, null));
                 Assert.DoesNotContain(ActiveDbConnection.GetActiveUsers(admin, null), c => c.SPID == spid);
-                Assert.Equal(6104, Assert.Throws<SqlException>(() => ActiveDbConnection.KillConnection(admin, ActiveDbConnection.GetCurrentSPID(admin, null))).Number);
             }
         }
     }

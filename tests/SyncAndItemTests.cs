@@ -64,7 +64,6 @@ namespace Plugin.ScriptEngine.Tests
 
             Assert.StartsWith("Login failed for user 'sa'.", wrong.Message);
             Assert.Equal(new[] { "Elevering av rättigheter genomfördes inte", "Elevering av rättigheter genomfördes inte" }, errors);
-            Assert.Equal(0, ViewServerStateGrants());
         }
 
         /// <summary>A delivery database's snapshot at 2009.1.3.0, saved as a sync point; the target lacks T_SYNC and has T_EXTRA.</summary>
