@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Data.SqlClient;
 using System.IO;
 using System.Xml.Serialization;
+using Cydemex.CydemexPS.Security;
 using Plugin.ScriptEngine;
 using PluginInterface;
 using ScriptEngineInterface;
@@ -48,7 +49,15 @@ namespace Example
                 };
                 Console.WriteLine("{0} {1}", main.Name, main.Version);
                 main.ScriptBase.InitScriptBase(settings.ScriptBasePath);
-                return Run(main, args[1], args.Length > 2 ? args[2] : null);
+                try
+                {
+                    return Run(main, args[1], args.Length > 2 ? args[2] : null);
+                }
+                catch (ElevationException e)
+                {
+                    Console.Error.WriteLine(e.Message.Replace(Environment.NewLine, " "));
+                    return 1;
+                }
             }
         }
 
