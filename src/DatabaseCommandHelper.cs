@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 using Plugin.ScriptEngine.Utilities;
 
 /// <summary>
@@ -80,37 +81,37 @@ internal class DatabaseCommandHelper
     /// </summary>
     public static EnumSqlServerVersion GetSqlServerVersion(IDbConnection connection, IDbTransaction transaction)
     {
-        // Matches on substrings of the whole @@version text, and the first match wins. A string
-        // with none of the listed numbers, or an empty result, gives VersionUnknown. Both 10.0 and
-        // 10.50 map to Version100.
+        // Matches the start of the first dotted version number in the @@version text, and the
+        // first match wins. A text with no such number, or with none of the listed ones, gives
+        // VersionUnknown. Both 10.0 and 10.50 map to Version100.
         using (IDbCommand command = DatabaseCommandHelper.CreateCommand("select @@version", connection, transaction))
         {
             object result = command.ExecuteScalar();
-            string sqlVersion = System.Convert.ToString(result);
+            string sqlVersion = Regex.Match(System.Convert.ToString(result), @"\d+\.\d+\.\d+").Value;
 
             if (sqlVersion != string.Empty)
             {
-                if (sqlVersion.Contains("7.0"))
+                if (sqlVersion.StartsWith("7.0"))
                 {
                     return EnumSqlServerVersion.Version70;
                 }
-                else if (sqlVersion.Contains("8.0"))
+                else if (sqlVersion.StartsWith("8.0"))
                 {
                     return EnumSqlServerVersion.Version80;
                 }
-                else if (sqlVersion.Contains("9.0"))
+                else if (sqlVersion.StartsWith("9.0"))
                 {
                     return EnumSqlServerVersion.Version90;
                 }
-                else if (sqlVersion.Contains("10.0"))
+                else if (sqlVersion.StartsWith("10.0"))
                 {
                     return EnumSqlServerVersion.Version100;
                 }
-                else if (sqlVersion.Contains("10.50"))
+                else if (sqlVersion.StartsWith("10.50"))
                 {
                     return EnumSqlServerVersion.Version100;
                 }
-                else if (sqlVersion.Contains("11.0"))
+                else if (sqlVersion.StartsWith("11.0"))
                 {
                     return EnumSqlServerVersion.Version110;
                 }

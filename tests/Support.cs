@@ -44,14 +44,17 @@ namespace Plugin.ScriptEngine.Tests
         public readonly int Port;
         private int databases;
 
-        public StandInServer()
+        public StandInServer() : this(null) { }
+
+        /// <summary>A server reporting the given product version, or the stand-in's own.</summary>
+        internal StandInServer(string version)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string dll = Path.Combine(Paths.Root, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --data \"{Paths.NewTemp()}\" --login sa:{SaPassword} --login alwar:alwar")
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --data \"{Paths.NewTemp()}\" --login sa:{SaPassword} --login alwar:alwar" + (version == null ? "" : " --version " + version))
             { UseShellExecute = false, RedirectStandardOutput = true });
             process.StandardOutput.ReadLine();
         }

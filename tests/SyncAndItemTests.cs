@@ -67,12 +67,12 @@ namespace Plugin.ScriptEngine.Tests
         }
 
         /// <summary>A delivery database's snapshot at 2009.1.3.0, saved as a sync point; the target lacks T_SYNC and has T_EXTRA.</summary>
-        private string SyncPointAt2009_1_3()
+        private string SyncPointAt2009_1_3(StandInServer target = null, string targetDb = null)
         {
             string delivery = server.NewDatabase();
             server.Run(delivery, "ALTER TABLE BA_AGDAPS ADD POST_TO_RUN datetime NULL, POST_POST_RUNNING datetime NULL\r\n" +
                 "CREATE TABLE T_LOG (TXT nvarchar(50) NULL)\r\nCREATE TABLE T_SYNC (A int NULL, B decimal(5,2) NULL)");
-            server.Run(db, "UPDATE BA_DB_VERSION SET LOP_NR_VER = 3.0\r\nCREATE TABLE T_EXTRA (X int NULL)");
+            (target ?? server).Run(targetDb ?? db, "UPDATE BA_DB_VERSION SET LOP_NR_VER = 3.0\r\nCREATE TABLE T_EXTRA (X int NULL)");
             Directory.CreateDirectory(SyncManager.SyncPointDirectory);
             string file = Path.Combine(SyncManager.SyncPointDirectory, "2009.1.3.0.snp");
             dir.Engine(server, delivery).Report.SaveSnapshotFile(file);
@@ -108,6 +108,26 @@ namespace Plugin.ScriptEngine.Tests
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void SyncPointIsNotRunOnSqlServer2012()
+        {
+            using (var server2012 = new StandInServer("11.0.3128.0"))
+            {
+                string target = server2012.NewDatabase();
+                string file = SyncPointAt2009_1_3(server2012, target);
+                try
+                {
+                    Assert.True(dir.Ready(server2012, target, null).Execute());
+
+                    Assert.Equal(1, server2012.Scalar(target, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'T_EXTRA'"));
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
             }
         }
 
