@@ -132,6 +132,33 @@ namespace Plugin.ScriptEngine.Tests
         }
 
         [Fact]
+        public void SyncPointsInANewVersionFolderRunEachItemOnce()
+        {
+            dir.Write("2009.2/Ver_3.sql", ScriptBaseDir.Log("2009.2.3"));
+            dir.WriteVersionFile("", "<Version Version=\"2009.1.3.0\" Pre=\"2\" Post=\"1\" /><Version Version=\"2009.2.3.0\" Pre=\"2\" Post=\"1\" />");
+            server.Run(db, "UPDATE BA_DB_VERSION SET LOP_NR_VER = 3.0\r\nCREATE TABLE T_LOG (TXT nvarchar(50) NULL)\r\n" +
+                "ALTER TABLE BA_AGDAPS ADD POST_TO_RUN datetime NULL, POST_POST_RUNNING datetime NULL");
+            string first = Path.Combine(SyncManager.SyncPointDirectory, "2009.2.1.0.snp"), second = Path.Combine(SyncManager.SyncPointDirectory, "2009.2.2.0.snp");
+            Directory.CreateDirectory(SyncManager.SyncPointDirectory);
+            dir.Engine(server, db).Report.SaveSnapshotFile(first);
+            File.Copy(first, second);
+            try
+            {
+                Main main = Engine();
+                main.ElevationProvider = (srv, login) => StandInServer.SaPassword;
+
+                Assert.True(main.Execute());
+
+                Assert.Equal(new[] { "Pre_1", "Pre_2", "2009.2.1", "2009.2.2", "2009.2.3", "Post_1" }, server.Column(db, "SELECT TXT FROM T_LOG"));
+            }
+            finally
+            {
+                File.Delete(first);
+                File.Delete(second);
+            }
+        }
+
+        [Fact]
         public void RunsDllAndDataDefinitionItemsInVersionOrder()
         {
             File.Delete(Path.Combine(dir.Path, "2009.2", "Ver_2.sql"));

@@ -662,6 +662,9 @@ namespace Plugin.ScriptEngine
 					else
 					{
 						DirToVersion = dbVersion;
+						// A mapping that ends at a sync point runs up to it; the next one goes on.
+						if (v.DirToVersion.CompareTo(dbVersion) < 0)
+							dbVersion = v.DirToVersion;
 					}
 
 					// A null dbVersion (no release entry in the XML) still reaches Execute, and
@@ -1555,7 +1558,7 @@ namespace Plugin.ScriptEngine
 					List<SyncPoint> foundSyncPoints = GetSyncPointsInRange(dir.FromVersion, dir.ToVersion);
 
 					// Sorted so each mapping covers from the previous sync point up to the next
-					// one; the last sync point's tail past it gets no mapping.
+					// one; the part past the last sync point gets a mapping of its own.
 					foundSyncPoints.Sort();
 					if (foundSyncPoints.Count == 0)
 					{
@@ -1572,6 +1575,8 @@ namespace Plugin.ScriptEngine
 							// sync point's own version is not run twice.
 							from = Utils.GetNextVersion(dir, sp.Version);
 						}
+						if (from != null)
+							VersionMappings.Add(new VersionMapping(null, from, dir.ToVersion, dir));
 					}
 				}
 			}
