@@ -162,22 +162,25 @@ namespace Plugin.ScriptEngine.Tests
         public void RunsDllAndDataDefinitionItemsInVersionOrder()
         {
             File.Delete(Path.Combine(dir.Path, "2009.2", "Ver_2.sql"));
+            File.WriteAllText(Path.Combine(dir.Path, "2009.2", "Hjalp.dll"), "ingen assembly");
             var compiler = new CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters(new[] { typeof(ScriptEngineInterface.Reportable).Assembly.Location, "System.dll", "System.Data.dll" },
                     Path.Combine(dir.Path, "2009.2", "Ver_2.dll")),
                 "using System; using ScriptEngineInterface;\n[assembly: ScriptEngineInterface.Scriptengine.CydemexPSScriptDLL]\n" +
                 "public class Uppdatering : Reportable, ISqlExecutable {\n" +
                 "  public override string Name { get { return \"Dll-uppdatering\"; } }\n" +
-                "  public Version Version { get { return new Version(2009, 2, 2, 0); } }\n" +
+                "  public Version Version { get { return new Version(2009, 2, 2); } }\n" +
                 "  public void Execute(IScriptEngine engine, ITransactedSqlExecuter sql) { sql.ExecSQL(\"INSERT INTO T_LOG VALUES ('dll')\", 0); }\n}\n");
             Assert.Empty(compiler.Errors);
-            dir.Write("2009.2/ver_3_Tabeller.ddpackage", "CREATE TABLE T_DD (A int NULL)\r\nGO\r\nINSERT INTO T_LOG VALUES ('ddpackage')\r\n");
+            dir.Write("2009.2/ver_3_Tabeller.ddpackage", "CREATE TABLE T_DD (A decimal(5,1) NULL)\r\nGO\r\nINSERT INTO T_LOG VALUES ('ddpackage')\r\nGO\r\n" +
+                "INSERT INTO T_DD SELECT LOP_NR_VER FROM BA_DB_VERSION WHERE LOP_NR_VERSION = 2009.2\r\n");
             dir.WriteVersionFile("", "<Version Version=\"2009.1.3.0\" Pre=\"2\" Post=\"1\" /><Version Version=\"2009.2.3.0\" Pre=\"2\" Post=\"1\" />");
             Main main = Engine();
 
             Assert.True(main.Execute());
 
             Assert.Equal(new[] { "Pre_1", "Pre_2", "2009.1.2", "2009.1.3", "2009.2.1", "dll", "ddpackage", "Post_1" }, server.Column(db, "SELECT TXT FROM T_LOG"));
+            Assert.Equal("2.0", server.Column(db, "SELECT A FROM T_DD").Single());
             Assert.Equal("3.0", server.Column(db, "SELECT LOP_NR_VER FROM BA_DB_VERSION WHERE LOP_NR_VERSION = 2009.2").Single());
         }
 

@@ -33,13 +33,13 @@ namespace Plugin.ScriptEngine
             Initialize();
         }
 
-        private static bool IsPostScriptingDefinition(Assembly assembly)
+        private static bool IsPostScriptingDefinition(FileInfo file)
         {
 			try
 			{
-				// Assemblies that cannot be inspected are treated as lacking the
+				// Files that cannot be loaded or inspected as assemblies are treated as lacking the
 				// CydemexPSScriptDLL attribute.
-				return assembly.IsDefined(typeof(CydemexPSScriptDLL), true);
+				return Assembly.LoadFrom(file.FullName).IsDefined(typeof(CydemexPSScriptDLL), true);
 			}
 			catch
 			{
@@ -112,10 +112,8 @@ namespace Plugin.ScriptEngine
                 nameOk = false;
             }
 
-			// The assembly is loaded even when the name check failed.
-			Assembly assembly = Assembly.LoadFrom(file.FullName);
-
-			nameOk = nameOk && IsPostScriptingDefinition(assembly);
+			// The assembly is loaded only when the name check passed.
+			nameOk = nameOk && IsPostScriptingDefinition(file);
 
             return nameOk && GetRuningClass(file) != null;
         }

@@ -122,7 +122,8 @@ namespace Plugin.ScriptEngine.Utilities
         public static void UpdateVersion(SqlConnection connection, SqlTransaction transaction, Version toVersion, bool synced, string checksum)
         {
             string major = toVersion.Major + "." + toVersion.Minor;
-            string pointRest = toVersion.Build + "." + toVersion.Revision;
+            // A three-part version has Revision -1, which is stored as 0.
+            string pointRest = toVersion.Build + "." + Math.Max(toVersion.Revision, 0);
 
             // There is one row per Major.Minor. An existing row gets its Build.Revision
             // overwritten, and a new version gets a fresh row.
