@@ -22,6 +22,8 @@ namespace Plugin.ScriptEngine.Tests
             Assert.Equal(new Version(2009, 2, 3, 0), sb.ToVersion);
             Assert.Equal(new Version(0, 0, 2, 0), sb.Pre.ToVersion);
             Assert.Equal(new Version(int.MaxValue, int.MaxValue, 1, 0), sb.Post.FromVersion);
+            Assert.True(sb.InitScriptBase(Paths.NewTemp()));
+            Assert.False(sb.HasPre || sb.HasPost);
             Assert.False(sb.InitScriptBase(Path.Combine(dir.Root, "saknas")));
         }
 

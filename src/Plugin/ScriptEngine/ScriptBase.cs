@@ -130,13 +130,15 @@ namespace Plugin.ScriptEngine
 		}
 
         /// <summary>
-        /// The Pre and Post folders stay null when they are absent. HasPre and HasPost report this,
+        /// The Pre and Post folders are null when they are absent. HasPre and HasPost report this,
         /// and m_targetPath must already be set.
         /// </summary>
         public void InitializePrePost(string RunFilter)
         {
             string pre = Path.Combine(this.m_targetPath.FullName, "Pre");
             string post = Path.Combine(this.m_targetPath.FullName, "Post");
+            this.m_pre = null;
+            this.m_post = null;
 
             if (Directory.Exists(pre))
             {
