@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Plugin.ScriptEngine;
+using Plugin.ScriptEngine.Utilities;
 using Xunit;
 
 namespace Plugin.ScriptEngine.Tests
@@ -33,6 +34,18 @@ namespace Plugin.ScriptEngine.Tests
 
         private Main Engine(Action<Main> settings = null) => dir.Ready(server, db, settings);
 
+        /// <summary>The sessions on the test database; with kill set, each is killed.</summary>
+        private List<int> Sessions(bool kill = false)
+        {
+            using (var admin = new SqlConnection(server.ConnectionString("master")))
+            {
+                admin.Open();
+                var spids = ActiveDbConnection.GetActiveUsers(admin, null).Where(c => c.Database == db).Select(c => c.SPID).ToList();
+                if (kill) spids.ForEach(spid => ActiveDbConnection.KillConnection(admin, spid));
+                return spids;
+            }
+        }
+
         private static List<string> Messages(Main main)
         {
             var messages = new List<string>();
@@ -58,6 +71,7 @@ namespace Plugin.ScriptEngine.Tests
             Assert.Contains(prints, p => p.StartsWith("Hej fran 2009.1.2"));
             Assert.Contains("Uppdatering av databasen avslutad korrekt.", File.ReadAllText(main.Settings.ReportPath));
             Assert.True(File.Exists(dir.Root + "/backup_Data.bak"));
+            Assert.Empty(Sessions());
         }
 
         [Fact]

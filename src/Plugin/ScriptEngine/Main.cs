@@ -1202,6 +1202,10 @@ namespace Plugin.ScriptEngine
 					IsRunning = false;
 					returnValue = false;
 				}
+				finally
+				{
+					conn2.Dispose();
+				}
 			}
 			catch (ElevationException ee)
 			{

@@ -466,12 +466,13 @@ namespace Plugin.ScriptEngine
             sql.AppendFormat("order by backup_finish_date desc{0}", Environment.NewLine);
 
             // This is a separate connection, not the transaction passed to CheckPreRequisites. It
-            // is not closed here.
+            // is closed when the check ends.
             SqlConnection connection = this.ScriptEngine.CreateConnection();
 
             if (connection.State == ConnectionState.Closed)
                 connection.Open();
 
+            using (connection)
             using (SqlCommand command = new SqlCommand(sql.ToString(), connection))
             {
                 // A timeout of 0 means the query waits with no limit.
