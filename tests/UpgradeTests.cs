@@ -101,6 +101,17 @@ namespace Plugin.ScriptEngine.Tests
         }
 
         [Fact]
+        public void LostConnectionAtCommitFailsTheRun()
+        {
+            Main main = Engine();
+            main.Info += (s, e) => { if (e.Message == "Efterbehandling genomförd.") Sessions(kill: true); };
+
+            Assert.False(main.Execute());
+
+            Assert.Empty(Log());
+        }
+
+        [Fact]
         public void IgnoredErrorsAndExeLinesDoNotStopTheRun()
         {
             dir.Write("2009.2/Ver_1.sql", "INSERT INTO SAKNAS VALUES (1) --OK\r\nGO\r\nSET XACT_ABORT OFF\r\nGO\r\nINSERT INTO SAKNAS2 VALUES (2)\r\nGO\r\n" +

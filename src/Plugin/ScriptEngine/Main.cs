@@ -430,12 +430,13 @@ namespace Plugin.ScriptEngine
             }
 
             // A transaction the server has already ended (for example by a script error that
-            // aborts it) makes Commit throw; that case is logged and not rethrown.
+            // aborts it) makes Commit throw InvalidOperationException; that case is logged and not
+            // rethrown. Any other failure of the commit reaches the caller.
             try
             {
                 tran.Commit();
             }
-            catch
+            catch (InvalidOperationException)
             {
                 OnInfo("Transaktion redan avslutad.");
             }
