@@ -495,7 +495,7 @@ namespace Plugin.ScriptEngine
             // Parameters are cleared so the command can be run again for the log check.
             command.Parameters.Clear();
             command.Parameters.Add(new SqlParameter("@dbName", this.Settings.Database));
-            command.Parameters.Add(new SqlParameter("@backupType", 'D'));    // 'D' = database - full backup(including data)
+            command.Parameters.Add(new SqlParameter("@backupType", "D"));    // 'D' = database - full backup(including data)
 
             DateTime backupDatetime;
             using (SqlDataReader dataReader = command.ExecuteReader())
@@ -529,7 +529,7 @@ namespace Plugin.ScriptEngine
         {
             command.Parameters.Clear();
             command.Parameters.Add(new SqlParameter("@dbName", this.Settings.Database));
-            command.Parameters.Add(new SqlParameter("@backupType", 'L'));    // CHAR(1) 'L' = log - transactional log backup
+            command.Parameters.Add(new SqlParameter("@backupType", "L"));    // CHAR(1) 'L' = log - transactional log backup
 
             DateTime backupDatetime;
             using (SqlDataReader dataReader = command.ExecuteReader())
