@@ -531,7 +531,7 @@ namespace Plugin.ScriptEngine
 				if (System.IO.File.Exists(suspect))
 					return suspect;
 
-				Microsoft.Win32.RegistryKey cydemexKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false);
+				using (Microsoft.Win32.RegistryKey cydemexKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false))
 				if (cydemexKey != null)
 				{
 					suspect = cydemexKey.GetValue("Install").ToString();
@@ -755,8 +755,9 @@ namespace Plugin.ScriptEngine
 				if (File.Exists(postscriptPath))
 				{
 					XmlSerializer ser = new XmlSerializer(typeof (PostScriptingDefinition));
-					XmlReader r = XmlReader.Create(postscriptPath);
-					PostScriptingDefinition def = (PostScriptingDefinition) ser.Deserialize(r);
+					PostScriptingDefinition def;
+					using (XmlReader r = XmlReader.Create(postscriptPath))
+						def = (PostScriptingDefinition) ser.Deserialize(r);
 
 					var info = versionMap.VersionDir.Dir;
 

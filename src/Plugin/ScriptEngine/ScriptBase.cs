@@ -82,7 +82,7 @@ namespace Plugin.ScriptEngine
             try
             {
                 //1.Kolla i registret
-                RegistryKey programfiles = Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false);
+                using (RegistryKey programfiles = Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false))
                 if (programfiles != null)
                 {
                     result = Convert.ToString(programfiles.GetValue("Install"));
@@ -182,9 +182,8 @@ namespace Plugin.ScriptEngine
 				// An invalid path leaves m_initialized unchanged.
 				return;
 			}
-			// Progress is counted over all subfolders, but only valid ones advance it, so it may
-			// finish below 1.
-			float count = this.BaseDir.GetDirectories().Length;
+			// Progress is counted over the valid version folders, the ones that advance it.
+			float count = this.BaseDir.GetDirectories().Count(d => VersionDirectory.IsValidVersionDirName(d.Name, VersionDirectoryType.Normal));
 			float	counter = 0;
 			// Sorted by name, so the folders keep the same order on every file system.
 			foreach (DirectoryInfo current in BaseDir.GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))

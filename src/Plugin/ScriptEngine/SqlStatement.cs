@@ -137,7 +137,7 @@ namespace Plugin.ScriptEngine
         /// <returns></returns>
         private string GetWithoutComments()
         {
-            string regexp = string.Format(@"/\*[\d\D]*?\*/|--.*[\n|\r]");
+            string regexp = string.Format(@"/\*[\d\D]*?\*/|--.*([\n\r]|$)");
             return Regex.Replace(this.PreparedText, regexp, string.Empty, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant).Trim();
         }
 

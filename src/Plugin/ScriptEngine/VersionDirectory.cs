@@ -83,7 +83,7 @@ namespace Plugin.ScriptEngine
                     /*
                     024: Version directories with x.y notation REQUIRED!
                     */
-                    return (Regex.Matches(name, @"^\d+.\d+$").Count > 0);
+                    return (Regex.Matches(name, @"^\d+\.\d+$").Count > 0);
                 case VersionDirectoryType.Pre:
                     return (String.Compare(name, "Pre", true) == 0);
                 case VersionDirectoryType.Post:

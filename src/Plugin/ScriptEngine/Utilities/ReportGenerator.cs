@@ -319,11 +319,10 @@ namespace Plugin.ScriptEngine.Utilities
                 // in GenerateReport; an unknown type points at issuecontent.png, which is never
                 // copied.
                 string img = String.Format("<img class=\"icon\" src=\"UpdateReportFiles/{0}.png\" alt=\"{0}\" border=\"0\" height=\"16\" width=\"16\">",this.converttypetostring(item.Type));
-                // Message text is wrapped in pre and written as is, so markup inside a message
-                // reaches the page unencoded. ReportableObject must not be null here, or the name
-                // lookup throws.
+                // Message text is HTML encoded and wrapped in pre. ReportableObject must not be
+                // null here, or the name lookup throws.
                 AddReportItemTableRow(writer, converttypetostring(item.Type), haschildren, i,
-                    img + item.Timestamp.ToString("HH:mm:ss"), item.ReportableObject.Name, "<pre>" + item.Message + "</pre>"
+                    img + item.Timestamp.ToString("HH:mm:ss"), item.ReportableObject.Name, "<pre>" + HttpUtility.HtmlEncode(item.Message) + "</pre>"
                 );
 
                 if (haschildren)
@@ -339,11 +338,11 @@ namespace Plugin.ScriptEngine.Utilities
                     // message alone.
                     if (item.Exception != null && item.Exception is System.Data.SqlClient.SqlException)
                     {
-                        writer.Write("SQL Error: " + item.Exception.Message);
+                        writer.WriteEncodedText("SQL Error: " + item.Exception.Message);
                     }
                     else
                     {
-                        writer.Write(item.Exception.Message);
+                        writer.WriteEncodedText(item.Exception.Message);
                     }
                     writer.WriteBreak();
                     writer.RenderBeginTag(HtmlTextWriterTag.Pre);
@@ -673,9 +672,8 @@ namespace Plugin.ScriptEngine.Utilities
                 // The buffer is sized to the whole resource so it can be read in one call.
                 byte[] buffer = new byte[textStreamReader.Length];
                 textStreamReader.Read(buffer, 0, (int)textStreamReader.Length);
-                // OpenOrCreate does not truncate, so if an older, longer file exists at the
-                // destination its trailing bytes remain after the new content.
-                using (FileStream datapakfile = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                // Create truncates an older file at the destination.
+                using (FileStream datapakfile = new FileStream(destination, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                 {
                     datapakfile.Write(buffer, 0, buffer.Length);
                     datapakfile.Flush();
