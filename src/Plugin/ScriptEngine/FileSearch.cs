@@ -29,15 +29,15 @@ namespace Plugin.ScriptEngine{
 		public FileInfo[] Search (string path) {
 			DirectoryInfo dir = new DirectoryInfo (path);
 			ArrayList result = new ArrayList ();
-			foreach (FileInfo current in dir.GetFiles ()) {
-				if (this.m_extensions.Contains (current.Extension.ToLower ())) {
-					result.Add (current);
+			foreach (FileInfo file in dir.GetFiles ()) {
+				if (this.m_extensions.Contains (file.Extension.ToLower ())) {
+					result.Add (file);
 				}
 			}
 			if (this.m_recursive) {
-				foreach (DirectoryInfo current2 in dir.GetDirectories ()) {
+				foreach (DirectoryInfo subDir in dir.GetDirectories ()) {
 					// Files from subdirectories follow those of the parent, depth first.
-					result.AddRange (this.Search (current2.FullName));
+					result.AddRange (this.Search (subDir.FullName));
 				}
 			}
 			return (FileInfo[])result.ToArray (typeof(FileInfo));

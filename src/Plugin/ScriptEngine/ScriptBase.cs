@@ -82,10 +82,10 @@ namespace Plugin.ScriptEngine
             try
             {
                 //1.Kolla i registret
-                using (RegistryKey programfiles = Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false))
-                if (programfiles != null)
+                using (RegistryKey cydemexKey = Registry.CurrentUser.OpenSubKey(@"Software\Cydemex Lön AB\Cydemex PS", false))
+                if (cydemexKey != null)
                 {
-                    result = Convert.ToString(programfiles.GetValue("Install"));
+                    result = Convert.ToString(cydemexKey.GetValue("Install"));
                     result = result == null ? string.Empty : result;
                     result = Path.Combine(result, "Script_MSSQL");
                     if (ValidateScriptBase(result))

@@ -53,40 +53,40 @@ namespace Plugin.ScriptEngine
         {
             if (IsValidDDPackage(_file, ParentDirectory.DirType))
             {
-                // Takes every run of digits in the file name. The first run becomes major and the
-                // second becomes minor, and any later runs are ignored. For "ver_12_3_x.ddpackage"
+                // Takes every run of digits in the file name. The first run becomes build and the
+                // second becomes revision, and any later runs are ignored. For "ver_12_3_x.ddpackage"
                 // that gives 12 and 3.
                 string searchExpression = @"(\d+)";
                 MatchCollection matches = Regex.Matches(_file.Name, searchExpression, RegexOptions.IgnoreCase);
-                int major = 0;
-                int minor = 0;
+                int build = 0;
+                int revision = 0;
 
                 if (matches.Count > 0)
                 {
                     // Int32.Parse throws OverflowException for a digit run larger than
                     // int.MaxValue.
-                    major = Int32.Parse(matches[0].Value);
+                    build = Int32.Parse(matches[0].Value);
                 }
                 if (matches.Count > 1)
                 {
-                    minor = Int32.Parse(matches[1].Value);
+                    revision = Int32.Parse(matches[1].Value);
                 }
 
                 if(ParentDirectory.DirType == VersionDirectoryType.Normal )
                 {
                     // The directory name must itself parse as a two-part version. For directory
                     // "2009.1" and file "ver_12_3_x.ddpackage" the result is 2009.1.12.3.
-                    _version = new Version( Parent.Dir.Name + "." + major.ToString() + "." + minor.ToString());      
+                    _version = new Version( Parent.Dir.Name + "." + build.ToString() + "." + revision.ToString());      
                 }
                 else if(ParentDirectory.DirType ==  VersionDirectoryType.Pre)
                 {
-                    _version = new Version( "0.0." + major.ToString() + "." + minor.ToString());      
+                    _version = new Version( "0.0." + build.ToString() + "." + revision.ToString());      
                 }
                 else if(ParentDirectory.DirType == VersionDirectoryType.Post)
                 {
                     // Major and minor at int.MaxValue make post items sort after every normal
                     // version when compared.
-                    _version = new Version( int.MaxValue, int.MaxValue, major, minor);      
+                    _version = new Version( int.MaxValue, int.MaxValue, build, revision);      
                 }
             }
         }
@@ -111,12 +111,12 @@ namespace Plugin.ScriptEngine
         /// </summary>
         public void AnalyseType()
         {
-            bool IsCydemex = false;
+            bool isCydemex = false;
             foreach (SqlStatement statement in Statements)
             {
                 if (statement.IgnoreErrors || statement.RunExe)
                 {
-                    IsCydemex = true;
+                    isCydemex = true;
                     break;
                 }
             }
@@ -136,7 +136,7 @@ namespace Plugin.ScriptEngine
             string searchFor = sB.Remove(sB.Length - 1, 1).ToString();
             
             // Reading Text loads and caches the whole file, so a read failure throws from here.
-            if (Regex.Matches(Text, searchFor).Count > 0 || IsCydemex)
+            if (Regex.Matches(Text, searchFor).Count > 0 || isCydemex)
             {
                 _type = UpdateScriptType.Cydemex;
             }

@@ -26,7 +26,7 @@ namespace Plugin.ScriptEngine
         private Version m_Version;
         private UpdateScriptType m_UpdateScriptType;
         private string m_Text;
-        private bool m_IngoreErrorState;
+        private bool m_IgnoreErrorState;
         #endregion
 
         public UpdateScript(FileInfo fi, VersionDirectory parent)
@@ -58,27 +58,27 @@ namespace Plugin.ScriptEngine
             string p = @"(\d+)";
             MatchCollection col = Regex.Matches(m_File.Name, p, RegexOptions.IgnoreCase);
 
-            int major = 0, minor = 0;
+            int build = 0, revision = 0;
 
             if (col.Count > 0)
-                major = int.Parse(col[0].Value);
+                build = int.Parse(col[0].Value);
             if (col.Count > 1)
-                minor = int.Parse(col[1].Value);
+                revision = int.Parse(col[1].Value);
 
             switch (ParentDirectory.DirType)
             {
                 case VersionDirectoryType.Normal:
-                    this.m_Version = new Version(ParentDirectory.Dir.Name + "." + major.ToString() + "." + minor.ToString());
+                    this.m_Version = new Version(ParentDirectory.Dir.Name + "." + build.ToString() + "." + revision.ToString());
                     break;
                 case VersionDirectoryType.Pre:
                     // Pre scripts sort below every numbered version because their major and minor
                     // are 0.
-                    this.m_Version = new Version("0.0." + major.ToString() + "." + minor.ToString());
+                    this.m_Version = new Version("0.0." + build.ToString() + "." + revision.ToString());
                     break;
                 case VersionDirectoryType.Post:
                     // Post scripts get the largest major and minor, so they sort after every
                     // numbered version.
-                    this.m_Version = new Version(int.MaxValue, int.MaxValue, major, minor);
+                    this.m_Version = new Version(int.MaxValue, int.MaxValue, build, revision);
                     break;
                 default:
                     break;
@@ -287,8 +287,8 @@ namespace Plugin.ScriptEngine
 
         internal bool IgnoreErrorState
         {
-            get { return m_IngoreErrorState; }
-            set { m_IngoreErrorState = value; }
+            get { return m_IgnoreErrorState; }
+            set { m_IgnoreErrorState = value; }
         }
 
         #endregion

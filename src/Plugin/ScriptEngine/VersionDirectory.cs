@@ -109,7 +109,7 @@ namespace Plugin.ScriptEngine
                         break;
 
                     // Case: #77 check if the item is accepted to run or not as defined in filter
-                    if (!AcceptedOnFiler(scriptFile))
+                    if (!AcceptedOnFilter(scriptFile))
                         continue;
 
                     if (DirType == VersionDirectoryType.Normal && scriptFile is UpdateScript)
@@ -290,18 +290,18 @@ namespace Plugin.ScriptEngine
             {
                 if (this.UpdateItems.Count > 0)
                 {
-                    IUpdateItem champion = this.UpdateItems[0];
+                    IUpdateItem highestItem = this.UpdateItems[0];
                     foreach (IUpdateItem item in this.UpdateItems)
                     {
-                        if (item.Version.CompareTo(champion.Version) > 0)
-                            champion = item;
+                        if (item.Version.CompareTo(highestItem.Version) > 0)
+                            highestItem = item;
                     }
                     if (DirType == VersionDirectoryType.Normal)
-                        m_ToVersion = new Version(Dir.Name + "." + champion.Version.Build.ToString() + "." + champion.Version.Revision.ToString());
+                        m_ToVersion = new Version(Dir.Name + "." + highestItem.Version.Build.ToString() + "." + highestItem.Version.Revision.ToString());
                     else if (DirType == VersionDirectoryType.Pre)
-                        m_ToVersion = new Version(String.Format("{0}.{1}.{2}.{3}", "0", "0", champion.Version.Build.ToString(), champion.Version.Revision.ToString()));
+                        m_ToVersion = new Version(String.Format("{0}.{1}.{2}.{3}", "0", "0", highestItem.Version.Build.ToString(), highestItem.Version.Revision.ToString()));
                     else if (DirType == VersionDirectoryType.Post)
-                        m_ToVersion = new Version(String.Format("{0}.{1}.{2}.{3}", Int32.MaxValue, Int32.MaxValue, champion.Version.Build.ToString(), champion.Version.Revision.ToString()));
+                        m_ToVersion = new Version(String.Format("{0}.{1}.{2}.{3}", Int32.MaxValue, Int32.MaxValue, highestItem.Version.Build.ToString(), highestItem.Version.Revision.ToString()));
 
 
                     return m_ToVersion;
@@ -334,7 +334,7 @@ namespace Plugin.ScriptEngine
             }
         }
 
-        private bool AcceptedOnFiler(IUpdateItem item)
+        private bool AcceptedOnFilter(IUpdateItem item)
         {
             if (!this.HasFilter)
                 return true;

@@ -166,12 +166,12 @@ namespace Plugin.ScriptEngine
             if (this.DbVersion == null || this.VersionDir == null)
                 return null;
 
-            int b1 = Math.Abs(DirToVersion.Major - DbVersion.Major);
-            int b2 = Math.Abs(DirToVersion.Minor - DbVersion.Minor);
-            int b3 = Math.Abs(DirToVersion.Build - DbVersion.Build);
-            int b4 = Math.Abs(DirToVersion.Revision - DbVersion.Revision);
+            int major = Math.Abs(DirToVersion.Major - DbVersion.Major);
+            int minor = Math.Abs(DirToVersion.Minor - DbVersion.Minor);
+            int build = Math.Abs(DirToVersion.Build - DbVersion.Build);
+            int revision = Math.Abs(DirToVersion.Revision - DbVersion.Revision);
 
-            return new Version(b1, b2, b3, b4);
+            return new Version(major, minor, build, revision);
         }
 
         /// <summary>
