@@ -81,7 +81,7 @@ namespace Plugin.ScriptEngine
                     CheckVersioningGaps();
 				
                 if (this.ScriptEngine.Settings.CheckOldCydemexScripts)
-                    CheckCydemexScex();
+                    CheckOldCydemexScripts();
 				
                 if ( this.ScriptEngine.Settings.CheckOldVersionInfo )
                     ValidateOldData();
@@ -108,11 +108,8 @@ namespace Plugin.ScriptEngine
 
         private void CheckChecksum()
         {
-            bool checkSumIsValid = false;
-            
             // check if all is good
-            if (!checkSumIsValid)
-                checkSumIsValid = ScriptEngine.CalculateCheckSum()
+            bool checkSumIsValid = ScriptEngine.CalculateCheckSum()
                     .Equals(VersionItem.ReadVersionFileCheckSum( this.Settings.VersionFilePath ));
 
             // Distribution checksum have to be correct
@@ -153,7 +150,7 @@ namespace Plugin.ScriptEngine
         /// last matching directory decides the result: it passes only when its to-version equals
         /// the item's version exactly.
         /// </summary>
-        private bool ValidataVersionItemInScBDirs(VersionItem cydemexServerVersionInfo)
+        private bool ValidateVersionItemInScriptBaseDirs(VersionItem cydemexServerVersionInfo)
         {
             bool result = false;
             foreach (VersionDirectory scriptBaseDir in this.ScriptBase.VersionDirectories)
@@ -210,7 +207,7 @@ namespace Plugin.ScriptEngine
                 }
                 
                 // Short-circuits, so once valid is false no further directories are inspected.
-                valid = valid && ValidataVersionItemInScBDirs(cydemexServerVersionInfo);
+                valid = valid && ValidateVersionItemInScriptBaseDirs(cydemexServerVersionInfo);
 
                 // exit for loop if no longer true and some version item dir is missing (more versionItems will not matter...)
                 if( !valid )
@@ -237,8 +234,8 @@ namespace Plugin.ScriptEngine
                 if (previous != null)
                 {
                     int dMinor = versionNr.Minor - previous.Minor;
-                    int Major = versionNr.Major - previous.Major;
-                    if (Major != 1 && Major != 0)
+                    int dMajor = versionNr.Major - previous.Major;
+                    if (dMajor != 1 && dMajor != 0)
                     {
                         this.OnWarn("Databasversionerna innehåller felaktigheter vid [{0}] och [{1}]. Observera att den nya skriptmotorn fungerar endast från och med en databas korrekt skriptad till version 2007.1.9.0.", previous, versionNr);
                         // A gap only warns and stops the loop. It does not set error, so on its
@@ -256,10 +253,9 @@ namespace Plugin.ScriptEngine
 
                 error = error || !this.HasMajorMinor(versionNr, ScriptEngine.CydemexVersions);
 
-                bool isValidVersionpostFormat = true;
                 // Every recorded version must have minor 1 or 2, otherwise the check fails.
                 bool isBetweenBuilds = dbVersion.Version.Minor == 1 || dbVersion.Version.Minor == 2;
-                error = error || ( !isValidVersionpostFormat || !isBetweenBuilds );
+                error = error || !isBetweenBuilds;
 
                 previous = versionNr;
             }
@@ -398,11 +394,11 @@ namespace Plugin.ScriptEngine
             }
         }
 
-        private void CheckCydemexScex()
+        private void CheckOldCydemexScripts()
         {
             this.OnInfo("Kontrollerar så att inga skript av äldre typ existerar.");
-            bool error = CheckCydemexScex(this.ScriptBase.Pre, ScriptBase.Pre.FromVersion, ScriptEngine.CydemexPre);
-            error = error || CheckCydemexScex(this.ScriptBase.Post, ScriptBase.Post.FromVersion, ScriptEngine.CydemexPost);
+            bool error = CheckOldCydemexScripts(this.ScriptBase.Pre, ScriptBase.Pre.FromVersion, ScriptEngine.CydemexPre);
+            error = error || CheckOldCydemexScripts(this.ScriptBase.Post, ScriptBase.Post.FromVersion, ScriptEngine.CydemexPost);
 
             foreach (VersionMapping map in ScriptEngine.VersionMappings)
             {
@@ -412,7 +408,7 @@ namespace Plugin.ScriptEngine
                 VersionDirectory updateDir = map.VersionDir;
                 // Only directories from major 2008 onward are checked for old-type scripts.
                 if( map.VersionDir.FromVersion.Major >= 2008 )
-                    error = error || CheckCydemexScex(updateDir, updateDir.FromVersion, updateDir.ToVersion);
+                    error = error || CheckOldCydemexScripts(updateDir, updateDir.FromVersion, updateDir.ToVersion);
 
                 if (error)
                     break;
@@ -424,7 +420,7 @@ namespace Plugin.ScriptEngine
             }
         }
 
-        private bool CheckCydemexScex(VersionDirectory parentDir, Version versionFrom, Version versionTo)
+        private bool CheckOldCydemexScripts(VersionDirectory parentDir, Version versionFrom, Version versionTo)
         {
             foreach (IUpdateItem updateItem in parentDir.UpdateItems.GetUpdateItems(versionFrom, versionTo))
             {

@@ -7,7 +7,6 @@ namespace Plugin.ScriptEngine
     using System.Reflection;
     using Plugin.ScriptEngine.Interfaces;
     using ScriptEngineInterface.Scriptengine;
-    using System.Reflection.Emit;
 
     /// <summary>
     /// Wraps an update DLL and passes version, name, status and events on to the ISqlExecutable
@@ -33,7 +32,7 @@ namespace Plugin.ScriptEngine
             Initialize();
         }
 
-        private static bool IsPostScriptingDefinition(FileInfo file)
+        private static bool IsScriptDll(FileInfo file)
         {
 			try
 			{
@@ -52,15 +51,15 @@ namespace Plugin.ScriptEngine
         /// </summary>
         /// <param name="file">DLL:en som ska undersökas</param>
         /// <returns>Klasstypen som ska exekveras</returns>
-        private static Type GetRuningClass(FileInfo file)
+        private static Type GetRunningClass(FileInfo file)
         {
-            Assembly s;
+            Assembly assembly;
             try
             {
-                s = Assembly.LoadFrom(file.FullName);
+                assembly = Assembly.LoadFrom(file.FullName);
                 // The first public, non-abstract type that implements ISqlExecutable is used, in
                 // the order GetTypes returns them.
-                foreach (Type type in s.GetTypes())
+                foreach (Type type in assembly.GetTypes())
                 {
                     if (type.IsPublic && !type.IsAbstract)
                     {
@@ -113,9 +112,9 @@ namespace Plugin.ScriptEngine
             }
 
 			// The assembly is loaded only when the name check passed.
-			nameOk = nameOk && IsPostScriptingDefinition(file);
+			nameOk = nameOk && IsScriptDll(file);
 
-            return nameOk && GetRuningClass(file) != null;
+            return nameOk && GetRunningClass(file) != null;
         }
 
         public void Execute(IScriptEngine scriptEngine, ITransactedSqlExecuter sqlExecuter)
@@ -188,16 +187,16 @@ namespace Plugin.ScriptEngine
         {
             if (m_instance == null)
             {
-                Type type = GetRuningClass(m_file);
+                Type type = GetRunningClass(m_file);
                 if (type == null)
                 {
                     OnError("Felaktigt uppdateringsobjekt i skriptbasen: [{0}] är ej giltigt. Uppskriptningen avbryts", null, m_file.Name);
                     throw new IOException("Felaktigt uppdateringsobjekt [" + m_file.FullName + "]");
                 }
-                Assembly p = Assembly.LoadFrom(File.FullName);
+                Assembly assembly = Assembly.LoadFrom(File.FullName);
 
                 // The type is looked up by name in a second LoadFrom of the same path.
-                this.m_instance = (ISqlExecutable)Activator.CreateInstance(p.GetType(type.ToString()));
+                this.m_instance = (ISqlExecutable)Activator.CreateInstance(assembly.GetType(type.ToString()));
             }
         }
 
