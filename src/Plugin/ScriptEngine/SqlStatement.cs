@@ -84,7 +84,7 @@ namespace Plugin.ScriptEngine
             {
                 m_RunExe = true;
                 // The --EXE form is not trimmed here; GetExeName trims it when the path is built.
-                m_ExeName = m.ToString().Substring("--EXE".Length).ToString();
+                m_ExeName = m.ToString().Substring("--EXE".Length);
             }
         }
 
@@ -196,8 +196,8 @@ namespace Plugin.ScriptEngine
             OnItemStarted();
 
             Guid g = Guid.NewGuid();
-            // A GUID string without dashes is 32 hex digits, which keeps the savepoint name at 32
-            // characters.
+            // The first 32 characters of the GUID string keep the savepoint name within SQL Server's
+            // limit of 32 characters.
             string guid = g.ToString().Substring(0, 32);
 
             try

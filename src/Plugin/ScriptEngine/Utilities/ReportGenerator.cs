@@ -24,7 +24,7 @@ namespace Plugin.ScriptEngine.Utilities
         #region Constructors
 
         public ReportGenerator(Main ScriptEngine) {
-            this._items = new List<ScriptEngine.Utilities.ReportItem>();
+            this._items = new List<ReportItem>();
             this._scriptengine = ScriptEngine;
         }
 
@@ -64,13 +64,13 @@ namespace Plugin.ScriptEngine.Utilities
 
         #region Private Methods
 
-        private void reportsomething(string Message, Exception ex, IReportable reportableomething, ReportItemType type)
+        private void reportsomething(string Message, Exception ex, IReportable reportable, ReportItemType type)
         {
             ReportItem item = new ReportItem();            
             item.Type = type;
             item.Message = Message;
             item.Exception = ex;
-            item.ReportableObject = reportableomething;
+            item.ReportableObject = reportable;
             // The timestamp is local time when the event is received, and the report shows only
             // its time of day.
             item.Timestamp = DateTime.Now;
@@ -219,14 +219,14 @@ namespace Plugin.ScriptEngine.Utilities
             // The report sections are written in document order: AddHeader opens html and body,
             // and AddFooter closes exactly those two tags, so every section in between must close
             // all the tags it opens.
-            using (HtmlTextWriter teksten = new HtmlTextWriter(new System.IO.StringWriter(sb)))
+            using (HtmlTextWriter writer = new HtmlTextWriter(new System.IO.StringWriter(sb)))
             {
-                this.AddHeader(teksten);
-                this.AddReportInfo(teksten);
-                this.AddSettingsOverview(teksten);
-                teksten.WriteBreak();
-                this.AddReport(teksten);
-                AddFooter(teksten);
+                this.AddHeader(writer);
+                this.AddReportInfo(writer);
+                this.AddSettingsOverview(writer);
+                writer.WriteBreak();
+                this.AddReport(writer);
+                AddFooter(writer);
             }
 
             // The page refers to its styles, script images and icons through the relative path
@@ -473,7 +473,7 @@ namespace Plugin.ScriptEngine.Utilities
             // First pass gathers each distinct category name across all settings properties;
             // sorting afterwards makes the group order alphabetical regardless of declaration
             // order.
-            foreach (PropertyInfo item in ((object)this.Settings).GetType().GetProperties())
+            foreach (PropertyInfo item in this.Settings.GetType().GetProperties())
             {
                 var attr = item.GetCustomAttributes(typeof(System.ComponentModel.CategoryAttribute), false);
               
@@ -509,7 +509,7 @@ namespace Plugin.ScriptEngine.Utilities
                 SortedList<string, string> properties = new SortedList<string, string>();
 
 
-                foreach (PropertyInfo property in ((object)this.Settings).GetType().GetProperties())
+                foreach (PropertyInfo property in this.Settings.GetType().GetProperties())
                 {
                     var attr = property.GetCustomAttributes(typeof(System.ComponentModel.CategoryAttribute), false);
                     string propertytitle = string.Empty;
@@ -667,17 +667,17 @@ namespace Plugin.ScriptEngine.Utilities
         {
             input = "Plugin.ScriptEngine." + input;
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            using (Stream textStreamReader = _assembly.GetManifestResourceStream(input))
+            using (Stream resourceStream = _assembly.GetManifestResourceStream(input))
             {
                 // The buffer is sized to the whole resource so it can be read in one call.
-                byte[] buffer = new byte[textStreamReader.Length];
-                textStreamReader.Read(buffer, 0, (int)textStreamReader.Length);
+                byte[] buffer = new byte[resourceStream.Length];
+                resourceStream.Read(buffer, 0, (int)resourceStream.Length);
                 // Create truncates an older file at the destination.
-                using (FileStream datapakfile = new FileStream(destination, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+                using (FileStream destinationFile = new FileStream(destination, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                 {
-                    datapakfile.Write(buffer, 0, buffer.Length);
-                    datapakfile.Flush();
-                    datapakfile.Close();
+                    destinationFile.Write(buffer, 0, buffer.Length);
+                    destinationFile.Flush();
+                    destinationFile.Close();
                 }
             }
         }

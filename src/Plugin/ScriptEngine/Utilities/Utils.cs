@@ -26,8 +26,7 @@ namespace Plugin.ScriptEngine.Utilities
             {
                 if (item.Version.CompareTo(version) > 0)
                 {
-                    Version v = item.Version;
-                    return v;
+                    return item.Version;
                 }
             }
             // Null means the directory holds nothing newer than the given version, including when
@@ -121,7 +120,7 @@ namespace Plugin.ScriptEngine.Utilities
         /// <param name="checksum">Checksumma på versionen</param>
         public static void UpdateVersion(SqlConnection connection, SqlTransaction transaction, Version toVersion, bool synced, string checksum)
         {
-            string major = toVersion.Major + "." + toVersion.Minor;
+            string majorMinor = toVersion.Major + "." + toVersion.Minor;
             // A three-part version has Revision -1, which is stored as 0.
             string pointRest = toVersion.Build + "." + Math.Max(toVersion.Revision, 0);
 
@@ -131,13 +130,13 @@ namespace Plugin.ScriptEngine.Utilities
             {
                 // The numbers are put into the SQL text as literals, and they always use '.'
                 // because they are built from ints.
-                string updateSql = "UPDATE BA_DB_VERSION SET LOP_NR_VER = " + pointRest + " , IS_SYNCHRONIZED = @synced , CHECKSUM = @checksum WHERE LOP_NR_VERSION = " + major;
-                using (SqlCommand insert = new SqlCommand(updateSql, connection, transaction))
+                string updateSql = "UPDATE BA_DB_VERSION SET LOP_NR_VER = " + pointRest + " , IS_SYNCHRONIZED = @synced , CHECKSUM = @checksum WHERE LOP_NR_VERSION = " + majorMinor;
+                using (SqlCommand update = new SqlCommand(updateSql, connection, transaction))
                 {
-                    insert.CommandTimeout = 0;
-                    insert.Parameters.Add(new SqlParameter("@synced", synced));
-                    insert.Parameters.Add(new SqlParameter("@checksum", checksum));
-                    insert.ExecuteScalar();
+                    update.CommandTimeout = 0;
+                    update.Parameters.Add(new SqlParameter("@synced", synced));
+                    update.Parameters.Add(new SqlParameter("@checksum", checksum));
+                    update.ExecuteScalar();
                 }
             }
             else
@@ -145,7 +144,7 @@ namespace Plugin.ScriptEngine.Utilities
                 // LOP_NR_RAD -1 and the empty text columns are fixed defaults for rows created
                 // here.
                 string insertSql = "INSERT INTO BA_DB_VERSION (LOP_NR_VERSION, LOP_NR_VER, LOP_NR_RAD, VERSION_TXT, ERROR_TXT, AGDASYSTEM, ERROR_SQL, IS_SYNCHRONIZED, CHECKSUM) " +
-                        "VALUES(" + major + "," + pointRest + ",-1,'','','J','', @synced,@checksum)";
+                        "VALUES(" + majorMinor + "," + pointRest + ",-1,'','','J','', @synced,@checksum)";
                 using (SqlCommand insert = new SqlCommand(insertSql, connection, transaction))
                 {
                     insert.CommandTimeout = 0;
