@@ -882,10 +882,10 @@ namespace Plugin.ScriptEngine
 
 		private void CalculateCydemexVersionHashes(StringBuilder hashes, MD5 md5, ref int num)
 		{
-			List<string> fileExeptionList = null;
+			List<string> fileExceptionList = null;
 			if (Security.Instance.CheckIsAuthorizedInInternalDomains())
 			{
-				fileExeptionList = Utils.InternalDomainFileExceptionList;
+				fileExceptionList = Utils.InternalDomainFileExceptionList;
 			}
             foreach (VersionItem vi in CydemexVersions)
             {
@@ -895,7 +895,7 @@ namespace Plugin.ScriptEngine
 					continue;
 
 				OnDebug("Beräknar hashes för objekt mellan [{0}] och [{1}]", vdir.FromVersion, vi.Version);
-				CalculateVersionDirHashes(vdir, hashes, md5, vdir.FromVersion, vi.Version, ref num, fileExeptionList);
+				CalculateVersionDirHashes(vdir, hashes, md5, vdir.FromVersion, vi.Version, ref num, fileExceptionList);
             }
 		}
 
@@ -915,10 +915,10 @@ namespace Plugin.ScriptEngine
 		/// <returns>The calculated hash value</returns>
 		public string CalculateCheckSum()
 		{
-			List<string> fileExeptionList = null;
+			List<string> fileExceptionList = null;
 			if (Security.Instance.CheckIsAuthorizedInInternalDomains())
 			{
-				fileExeptionList = Utils.InternalDomainFileExceptionList;
+				fileExceptionList = Utils.InternalDomainFileExceptionList;
 			}
 			if (!ScriptBase.IsInitialized)
 				return string.Empty;
@@ -931,12 +931,12 @@ namespace Plugin.ScriptEngine
 			MD5 md5 = new MD5CryptoServiceProvider();
 
 			int numPre = 0;
-			CalculateVersionDirHashes(ScriptBase.Pre, hashes, md5, ScriptBase.Pre.FromVersion, CydemexPre, ref numPre, fileExeptionList);
+			CalculateVersionDirHashes(ScriptBase.Pre, hashes, md5, ScriptBase.Pre.FromVersion, CydemexPre, ref numPre, fileExceptionList);
 
 			int numPost = 0;
 			// Post hashing passes Pre.ToVersion as its lower bound, though
 			// CalculateVersionDirHashes hashes every file whatever the range.
-			CalculateVersionDirHashes(ScriptBase.Post, hashes, md5, ScriptBase.Pre.ToVersion, CydemexPost, ref numPost, fileExeptionList);
+			CalculateVersionDirHashes(ScriptBase.Post, hashes, md5, ScriptBase.Pre.ToVersion, CydemexPost, ref numPost, fileExceptionList);
 
 			int numCydemex = 0;
 			CalculateCydemexVersionHashes(hashes, md5, ref numCydemex);
@@ -1082,7 +1082,7 @@ namespace Plugin.ScriptEngine
 
 			bool returnValue = true;
 
-			bool deleavateAllowed = false;
+			bool deelevateAllowed = false;
 
 			// The elevator and cached server facts are dropped so that a server or database
 			// changed in Settings since the last run is picked up.
@@ -1103,7 +1103,7 @@ namespace Plugin.ScriptEngine
 					string dbUser = GetOriginalUser(conn);
 
 					// Rights are raised only when the login lacks VIEW SERVER STATE and a sync or
-					// the exclusive-connection check will need it; deleavateAllowed records that
+					// the exclusive-connection check will need it; deelevateAllowed records that
 					// this run granted them.
 					if (!PermissionElevator.DbUserHasPermissionToViewServerState(dbUser, conn))
 					{
@@ -1111,7 +1111,7 @@ namespace Plugin.ScriptEngine
 						if (NeedsSync() || ValidateOtherConnections)
 						{
 							Elevate(dbUser);
-							deleavateAllowed = true;
+							deelevateAllowed = true;
 						}
 					}
 				}
@@ -1122,9 +1122,9 @@ namespace Plugin.ScriptEngine
 				OnInfo("Uppdatering av databasen [{0}] påbörjad [{1}]", Settings.Database, startTime);
 
 				SqlTransaction tran = null;
-				SqlConnection conn2 = CreateConnection();
-				conn2.Open();
-				conn2.InfoMessage += OnSqlServerInfoMessage;
+				SqlConnection runConnection = CreateConnection();
+				runConnection.Open();
+				runConnection.InfoMessage += OnSqlServerInfoMessage;
 
 				try
 				{
@@ -1134,29 +1134,29 @@ namespace Plugin.ScriptEngine
 					OnInfo("Rättning [{0}]", IsCorrection());
 
 					if (Settings.BackupDatabase)
-						BackupDatabase(conn2);
+						BackupDatabase(runConnection);
 
-					tran = conn2.BeginTransaction();
+					tran = runConnection.BeginTransaction();
 
 					// Kollar förutsättningar
-					Validator.CheckPreRequisites(conn2, tran);
+					Validator.CheckPreRequisites(runConnection, tran);
 
 					// exekverar förbehandling
-					PrepareAndExecutePre(conn2, ref tran);
+					PrepareAndExecutePre(runConnection, ref tran);
 
 					Syncmanager.ElevationProvider = this.ElevationProvider;
 
 					// exekverar eventuell synkning
-					DoSyncPointCheckIfRequired(conn2, ref tran);
+					DoSyncPointCheckIfRequired(runConnection, ref tran);
 
 					// exekverar skripten
-					ExecuteUpdateItems(conn2, ref tran);
+					ExecuteUpdateItems(runConnection, ref tran);
 
 					// sparar skriptbasens checksumma vid den senaste versionen
-					UpdateVersionInformation(conn2, tran);
+					UpdateVersionInformation(runConnection, tran);
 
 					//kör efterbehandling
-					PrepareAndExecutePost(conn2, ref tran);
+					PrepareAndExecutePost(runConnection, ref tran);
 
 					// When neither commit mode is set, pre, sync, updates and post all share this
 					// one transaction, so a failure anywhere rolls back the whole run except a
@@ -1175,7 +1175,7 @@ namespace Plugin.ScriptEngine
 						OnInfo("Uppdateringen avslutades [{0}], total tid för uppdatering [{1}]", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), string.Format("{0:00}:{1:00}:{2:00}", totalTime.Hours, totalTime.Minutes, totalTime.Seconds));
 					}
 
-					conn2.InfoMessage -= OnSqlServerInfoMessage;
+					runConnection.InfoMessage -= OnSqlServerInfoMessage;
 
 					SaveReport();
 					IsRunning = false;
@@ -1186,14 +1186,14 @@ namespace Plugin.ScriptEngine
 				catch (Exception e)
 				{
 					//only rollback if we have a transaction to rollback
-					if (Utils.GetTranCount(conn2, tran) > 0)
+					if (Utils.GetTranCount(runConnection, tran) > 0)
 					{
 						OnError("Fel vid uppdatering, återställer transaktionsloggen. Var god vänta...");
 						tran.Rollback();
 						OnError("Transaktionsloggen återställd.");
 					}
 
-					conn2.InfoMessage -= OnSqlServerInfoMessage;
+					runConnection.InfoMessage -= OnSqlServerInfoMessage;
 					TimeSpan totalTime = DateTime.Now - startTime;
 					OnError("Uppdateringen avslutades  [{0}], total tid för uppdatering [{1}]", e, DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
 							string.Format("{0:00}:{1:00}:{2:00}", totalTime.Hours, totalTime.Minutes, totalTime.Seconds));
@@ -1206,7 +1206,7 @@ namespace Plugin.ScriptEngine
 				}
 				finally
 				{
-					conn2.Dispose();
+					runConnection.Dispose();
 				}
 			}
 			catch (ElevationException ee)
@@ -1222,7 +1222,7 @@ namespace Plugin.ScriptEngine
 					// permission is explicit, so a permission the login had before is left alone.
 					try
 					{
-						if (deleavateAllowed)
+						if (deelevateAllowed)
 						{
 							using (SqlConnection conn = CreateConnection())
 							{
@@ -1237,7 +1237,7 @@ namespace Plugin.ScriptEngine
 							}
 
 							//allow to be called once only
-							deleavateAllowed = false;
+							deelevateAllowed = false;
 						}
 					}
 					catch (Exception e)

@@ -650,14 +650,14 @@ namespace Plugin.ScriptEngine.Utilities
         #region Misc. retrieval from assembly methods
         private string GetEmbeddedFileContents(string filename)
         {
-            Assembly _assembly = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
             // Manifest resource names are prefixed with the assembly's default namespace, so
             // "UpdateReportFiles.toggle.js" becomes
             // "Plugin.ScriptEngine.UpdateReportFiles.toggle.js". A missing resource gives a null
             // stream.
             filename = "Plugin.ScriptEngine." + filename;
             
-                using (StreamReader textStreamReader = new StreamReader(_assembly.GetManifestResourceStream(filename)))
+                using (StreamReader textStreamReader = new StreamReader(assembly.GetManifestResourceStream(filename)))
                 {
                     return textStreamReader.ReadToEnd();
                 }
@@ -666,8 +666,8 @@ namespace Plugin.ScriptEngine.Utilities
         private void CopyFile(string input, string destination)
         {
             input = "Plugin.ScriptEngine." + input;
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            using (Stream resourceStream = _assembly.GetManifestResourceStream(input))
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            using (Stream resourceStream = assembly.GetManifestResourceStream(input))
             {
                 // The buffer is sized to the whole resource so it can be read in one call.
                 byte[] buffer = new byte[resourceStream.Length];
