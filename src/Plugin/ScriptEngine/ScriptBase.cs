@@ -86,7 +86,6 @@ namespace Plugin.ScriptEngine
                 if (cydemexKey != null)
                 {
                     result = Convert.ToString(cydemexKey.GetValue("Install"));
-                    result = result == null ? string.Empty : result;
                     result = Path.Combine(result, "Script_MSSQL");
                     if (ValidateScriptBase(result))
                     {
